@@ -64,3 +64,8 @@ namespace VikingSeafarer
         }
     }
 }
+
+namespace VikingSeafarer
+{
+    internal enum WaterContact { Unavailable, Dry, Water }
+}
