@@ -27,7 +27,7 @@ public sealed class Plugin : BaseUnityPlugin {
         harmony = new Harmony(Guid);
         harmony.PatchAll(typeof(Plugin).Assembly);
     }
-    private void OnDestroy() { ThrowAimPose.Shutdown(); harmony?.UnpatchSelf(); }
+    private void OnDestroy() { ThrowAimPose.Shutdown(); harmony?.UnpatchAll(Guid); }
 }
 
 internal static class WaterThrowAim {
