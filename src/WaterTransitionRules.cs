@@ -2,9 +2,6 @@
  * Sorts a water level and player height into water, dry or unusable, then uses that to gate
  * restoring a submerged state and waiting for water after a teleport.
  */
-using BepInEx;
-using BepInEx.Configuration;
-using UnityEngine;
 
 namespace VikingSeafarer
 {
