@@ -56,7 +56,7 @@ namespace VikingSeafarer
             // Without a valid network view or body nothing can be read or moved, so this path
             // restores locally and writes nothing to the ZDO.
             if (!fish || !fish.m_nview || !fish.m_nview.IsValid() || !fish.m_body) { Restore(); return false; }
-            var z = fish.m_nview.GetZDO(); int mode = z.GetInt("VS_impaleMode");
+            var z = fish.m_nview.GetZDO(); int mode = z.GetInt(SpearCatch.Mode);
             // Fishing switched off, a fishing status other than 2, or mode 0 release the fish
             // locally without clearing the replicated mode.
             if (!Plugin.Fishing.Value || FishingSystem.Status(fish) != 2 || mode == 0) { Restore(); return false; }
@@ -73,7 +73,7 @@ namespace VikingSeafarer
                     // remote client a mismatch leaves box null and falls into the grace below.
                     // Only the hunter's own client treats a mismatch as the spear leaving the
                     // hand.
-                    if (name.Length > 0 && name == z.GetString("VS_impaleWeapon", string.Empty) && hunter.m_visEquipment)
+                    if (name.Length > 0 && name == z.GetString(SpearCatch.Weapon, string.Empty) && hunter.m_visEquipment)
                     { box = hunter.m_visEquipment.m_rightItemInstance; ignoreTarget = hunter.gameObject; }
                     else if (hunter == Player.m_localPlayer) return Detach(); // the spear really left
                 }
@@ -83,7 +83,7 @@ namespace VikingSeafarer
             {
                 // If the spear item isn't instantiated here, or isn't a plain spear, box stays
                 // null and the grace timer runs instead of detaching at once.
-                var world = ZNetScene.instance.FindInstance(z.GetZDOID("VS_impaleSpear"));
+                var world = ZNetScene.instance.FindInstance(z.GetZDOID(SpearCatch.DropId));
                 var item = world ? world.GetComponent<ItemDrop>() : null;
                 if (item != null && FishingSystem.Spear(item.m_itemData) && !FishingSystem.Harpoon(item.m_itemData)) { box = world; ignoreTarget = world; }
             }
@@ -124,7 +124,7 @@ namespace VikingSeafarer
         {
             // Only the owner of the fish's ZDO writes mode 0. Other clients just restore locally
             // and follow the replicated value.
-            if (fish && fish.m_nview && fish.m_nview.IsValid() && fish.m_nview.IsOwner()) fish.m_nview.GetZDO().Set("VS_impaleMode", 0);
+            if (fish && fish.m_nview && fish.m_nview.IsValid() && fish.m_nview.IsOwner()) fish.m_nview.GetZDO().Set(SpearCatch.Mode, 0);
             Restore(); return false;
         }
         /// <summary>
