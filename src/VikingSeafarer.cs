@@ -147,16 +147,15 @@ internal static class NativeThrowPose {
             // in sampler world space.
             var upperSegment=otherFore.position-otherUpper.position;var foreSegment=otherHand.position-otherFore.position;
             var weaponObject=player.m_visEquipment?player.m_visEquipment.m_rightItemInstance:null;
-            var liveTip=Vector3.zero;
-            Vector3 liveShaft;
-            // The tip is expressed in live-hand space only when the visible weapon is parented
-            // under the live hand and FindTip succeeds; otherwise it stays zero. Below,
-            // otherHand.TransformDirection carries that hand-local tip onto the sampled hand.
-            if(weaponObject!=null&&weaponObject.transform.IsChildOf(hand)&&ImpaledFish.FindTip(weaponObject.transform,out liveShaft,out var tip))liveTip=hand.InverseTransformDirection(weaponObject.transform.TransformDirection(tip));
+            var liveShaft=Vector3.zero;
+            // The shaft direction toward the tip is expressed in live-hand space only when the
+            // visible weapon is parented under the live hand and FindTip succeeds; otherwise it
+            // stays zero. Below, otherHand.TransformDirection carries it onto the sampled hand.
+            if(weaponObject!=null&&weaponObject.transform.IsChildOf(hand)&&ImpaledFish.FindTip(weaponObject.transform,out _,out var shaft))liveShaft=hand.InverseTransformDirection(weaponObject.transform.TransformDirection(shaft));
             // First tries a fit that keeps the weapon tip level. Only if that fails does it fall
             // back to the general fit, which also reports the wrist correction it used. On the
             // horizontal path wristDegrees stays 0.
-            var horizontalGrip = ThrowArmGeometry.TryFitHorizontalGrip(N(upperSegment), N(foreSegment), N(otherHand.TransformDirection(liveTip)), N(upperRotation), N(foreRotation), N(handRotation), N(liveBodyAtNeutral), out var upperSolution,
+            var horizontalGrip = ThrowArmGeometry.TryFitHorizontalGrip(N(upperSegment), N(foreSegment), N(otherHand.TransformDirection(liveShaft)), N(upperRotation), N(foreRotation), N(handRotation), N(liveBodyAtNeutral), out var upperSolution,
                 out var foreSolution, out var handSolution);
             var wristDegrees = 0f;
             var fitted = horizontalGrip;
@@ -185,13 +184,13 @@ internal static class NativeThrowPose {
                 // degrees passes only on the horizontal path.
                 fitted = !float.IsNaN(elbowAngle) && elbowAngle >= (horizontalGrip ? 65f : 75f) && elbowAngle <= (horizontalGrip ? 115f : 100f) && Mathf.Abs(upperBody.y) <= 0.15f && upperBody.x >= 0.75f && foreBody.y >= (horizontalGrip ? 0.5f : 0.9f);
                 if (fitted && horizontalGrip) {
-                    var tipDirection=otherHand.TransformDirection(liveTip).normalized;
+                    var shaftDirection=otherHand.TransformDirection(liveShaft).normalized;
                     var deltaBefore=Quaternion.Inverse(foreRotation)*handRotation;
                     var deltaAfter=Quaternion.Inverse(otherFore.rotation)*otherHand.rotation;
-                    // Horizontal grip also needs the tip level to within 0.01, and the hand's
+                    // Horizontal grip also needs the shaft level to within 0.01, and the hand's
                     // rotation relative to the forearm must change by less than 0.1 degrees, so
                     // the fit keeps the grip intact.
-                    fitted = Mathf.Abs(tipDirection.y) < 0.01f && Quaternion.Angle(deltaBefore, deltaAfter) < 0.1f;
+                    fitted = Mathf.Abs(shaftDirection.y) < 0.01f && Quaternion.Angle(deltaBefore, deltaAfter) < 0.1f;
                 }
                 if(!fitted)rejection="Transform constraints, elbow "+elbowAngle.ToString("F1")+" degrees";
             }
