@@ -60,7 +60,7 @@ namespace VikingSeafarer
             // Fishing switched off, a fishing status other than 2, or mode 0 release the fish
             // locally without clearing the replicated mode.
             if (!Plugin.Fishing.Value || FishingSystem.Status(fish) != 2 || mode == 0) { Restore(); return false; }
-            GameObject box = null, ignoreTarget = null;
+            GameObject spear = null, ignoreTarget = null;
             // Mode 1 means the spear is held and mode 2 that it lies in the world. Mode 2 without
             // a ZNetScene, and any other non-zero mode, reach the final else and detach.
             if (mode == 1)
@@ -70,25 +70,25 @@ namespace VikingSeafarer
                 {
                     var name = SpearCatch.HeldSpearName(hunter);
                     // The held spear must match, by name, the weapon recorded in the ZDO. On a
-                    // remote client a mismatch leaves box null and falls into the grace below.
+                    // remote client a mismatch leaves spear null and falls into the grace below.
                     // Only the hunter's own client treats a mismatch as the spear leaving the
                     // hand.
                     if (name.Length > 0 && name == z.GetString(SpearCatch.Weapon, string.Empty) && hunter.m_visEquipment)
-                    { box = hunter.m_visEquipment.m_rightItemInstance; ignoreTarget = hunter.gameObject; }
+                    { spear = hunter.m_visEquipment.m_rightItemInstance; ignoreTarget = hunter.gameObject; }
                     else if (hunter == Player.m_localPlayer) return Detach(); // the spear really left
                 }
                 else return Detach();
             }
             else if (mode == 2 && ZNetScene.instance) // spear lying in the world
             {
-                // If the spear item isn't instantiated here, or isn't a plain spear, box stays
+                // If the spear item isn't instantiated here, or isn't a plain spear, spear stays
                 // null and the grace timer runs instead of detaching at once.
                 var world = ZNetScene.instance.FindInstance(z.GetZDOID(SpearCatch.DropId));
                 var item = world ? world.GetComponent<ItemDrop>() : null;
-                if (item != null && FishingSystem.Spear(item.m_itemData) && !FishingSystem.Harpoon(item.m_itemData)) { box = world; ignoreTarget = world; }
+                if (item != null && FishingSystem.Spear(item.m_itemData) && !FishingSystem.Harpoon(item.m_itemData)) { spear = world; ignoreTarget = world; }
             }
             else return Detach();
-            if (box == null || !box.activeInHierarchy)
+            if (spear == null || !spear.activeInHierarchy)
             { // mesh off mid-animation? Give it a beat before letting the fish go.
                 // Example: the mesh vanishes at t = 10.0. The fish stays frozen where it is and
                 // Step keeps returning true until t passes 12.0, when it detaches. Unscaled time
@@ -101,11 +101,11 @@ namespace VikingSeafarer
             missingSince = -1f;
             // A different spear object needs a new tip. A spear with no rendered mesh, or a
             // longest side of 0.2 or less, releases the fish.
-            if (visual != box) { visual = box; if (!FindTip(box.transform, out tip, out axis)) return Detach(); }
+            if (visual != spear) { visual = spear; if (!FindTip(spear.transform, out tip, out axis)) return Detach(); }
             // Tip and axis follow the spear's current transform, so the fish moves and turns with
             // it.
-            var point = box.transform.TransformPoint(tip);
-            var dir = box.transform.TransformDirection(axis).normalized;
+            var point = spear.transform.TransformPoint(tip);
+            var dir = spear.transform.TransformDirection(axis).normalized;
             if (!Rules.CanFollowSpear(Vector3.Distance(point, fish.transform.position))) return Detach(); // torn loose
             // Terrain, building pieces or static geometry between the fish and the head release
             // it, rather than letting it be pulled through them.
