@@ -1,5 +1,5 @@
-// The start: loads the plug-in into a world of stand-ins and runs each job, printing what the
-// scene shows afterwards.
+// The host's part: loads the plug-in into a world of stand-ins and runs each feature, printing
+// what the scene shows afterwards.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// The rules and error paths the jobs rest on: when a held fish is let go, how a spear binds, the
+// The rules and error paths the features rest on: when a held fish is let go, how a spear binds, the
 // pose heartbeat, the pose cache, and the hit payload.
 using System.Linq;
 using BepInEx.Logging;

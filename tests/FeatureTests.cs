@@ -1,4 +1,4 @@
-// One test per job of the start, run through the plug-in as the host loads it.
+// One test per feature, run through the plug-in as the host loads it.
 using System.IO;
 using System.Linq;
 using HarmonyLib;
@@ -6,7 +6,7 @@ using UnityEngine;
 using VikingSeafarer;
 using Xunit;
 
-public class JobTests : WorldTest
+public class FeatureTests : WorldTest
 {
     [Fact]
     public void ConfigIsWrittenAndAnEditTakesEffect()
